@@ -15,7 +15,7 @@ namespace Workflows.Properties {
         
         [global::System.Diagnostics.DebuggerNonUserCodeAttribute()]
         [global::System.Configuration.ApplicationScopedSettingAttribute()]
-        [global::System.Configuration.DefaultSettingValueAttribute("Data Source=.\\SQLEXPRESS;Initial Catalog=WwfExample;Integrated Security=true;")]
+        [global::System.Configuration.DefaultSettingValueAttribute("Host=/var/run/postgresql;Database=WwfExample")]
         [global::System.Configuration.SpecialSettingAttribute(global::System.Configuration.SpecialSetting.ConnectionString)]
         public string ASPNETDBConnectionString {
             get {
