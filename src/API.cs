@@ -38,7 +38,6 @@ namespace Workflows
 			// delay timers fire on their own.
 			Runtime.AddService(new ManualWorkflowSchedulerService(true));
 			Runtime.StartRuntime();
-			return;
 		}
 
 		/// <summary>
