@@ -67,10 +67,9 @@ namespace Workflows
             int requestCount = 0;
 
             bool hasAccess = false;
-            bool hasAccessByRole = false;
 
             hasAccess = TestUserPresence(row.UsersList, CurrentUserName);
-            if (hasAccess || hasAccessByRole)
+            if (hasAccess)
                 requestCount++;
 
             // Verifico con la sola username, togliendo dominio e dumografico 
@@ -86,15 +85,15 @@ namespace Workflows
             if (lcCurrentUserName != CurrentUserName)
             {
                 hasAccess = TestUserPresence(row.UsersList, lcCurrentUserName);
-                if (hasAccess || hasAccessByRole)
+                if (hasAccess)
                     requestCount++;
             }
 
             // A null roles array skips the role check, which would otherwise throw in the foreach.
-            if (UserRoles != null && UserRoles != null)
+            if (UserRoles != null)
             {
                 hasAccess = TestRolePresence(row.RolesList, UserRoles);
-                if (hasAccess || hasAccessByRole)
+                if (hasAccess)
                     requestCount++;
             }
 
